@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BRenBotConfigManager;
+
+public partial class App : Application
+{
+}
