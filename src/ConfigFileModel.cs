@@ -224,7 +224,7 @@ public sealed class ConfigFileModel : NotifyModel
             }
             else foreach (var item in values) parent.Add(new XElement(elementName, item));
             MarkDirty();
-        }, Editor: "LIST");
+        }, type: "LIST");
     }
 
     private string Render()
