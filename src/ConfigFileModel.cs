@@ -27,6 +27,11 @@ public sealed class ConfigFileModel : NotifyModel
     private string rawText = string.Empty;
     private List<TextLine> lines = [];
 
+    /// <summary>
+    /// Windows-1252, the fallback of DetectEncoding, exists on .NET only once this provider is
+    /// registered.
+    /// </summary>
+    static ConfigFileModel() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     public ConfigFileModel(ConfigFileInfo info) { Info = info; Load(); }
     public ConfigFileInfo Info { get; }
     public string Name => Path.GetFileName(Info.FullPath);
@@ -229,7 +234,8 @@ public sealed class ConfigFileModel : NotifyModel
 
     private string Render()
     {
-        if (Info.Format == ConfigFormat.Xml && xml is not null) return xml.ToString(SaveOptions.DisableFormatting);
+        // ToString never writes the declaration, so it is put back in front when the file has one.
+        if (Info.Format == ConfigFormat.Xml && xml is not null) return xml.Declaration + xml.ToString(SaveOptions.DisableFormatting);
         // Unedited lines come out byte-for-byte as read, each with its own ending.
         if (Info.Format == ConfigFormat.KeyValue) return string.Concat(lines.Select(line => line.Text + line.Ending));
         // Plain-text files are written back exactly as loaded or last replaced.
