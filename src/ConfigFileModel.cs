@@ -12,9 +12,10 @@ public sealed class ConfigFileModel : NotifyModel
     /// <summary>
     /// Captures the whitespace around the key and '=' so an edit can rebuild the line with only the
     /// value changed. For "  Port = 4848": indent "  ", key "Port", before " ", after " ", value
-    /// "4848". The key may not start with '#', ';' or '='.
+    /// "4848". The key may not start with white space, '#', ';' or '=', so an indented comment is
+    /// never an entry.
     /// </summary>
-    private static readonly Regex EntryPattern = new("^(?<indent>\\s*)(?<key>[^#;=][^=]*?)(?<before>\\s*)=(?<after>\\s*)(?<value>.*)$", RegexOptions.Compiled);
+    private static readonly Regex EntryPattern = new("^(?<indent>\\s*)(?<key>[^\\s#;=][^=]*?)(?<before>\\s*)=(?<after>\\s*)(?<value>.*)$", RegexOptions.Compiled);
     private static readonly Regex SectionPattern = new("^\\s*\\[(?<name>[^\\]]+)\\]\\s*$", RegexOptions.Compiled);
     private bool hasBom;
     private XDocument? xml;

@@ -60,7 +60,7 @@ public sealed class ConfigFileTests : IDisposable
     [Fact]
     public void KeyValueFileShowsSectionsAndAnEditChangesOnlyThatValue()
     {
-        var text = "Nick = Bot\r\n#----------\n# Server Options\n  Port = 4848 ; game port\r\n\n[IRC]\nChannel=#chan\n[irc]\nKey =\n# Server=off\n";
+        var text = "Nick = Bot\r\n#----------\n# Server Options\n  Port = 4848 ; game port\r\n\n[IRC]\nChannel=#chan\n[irc]\nKey =\n# Server=off\n  ; Mode = 2\n";
         Write("brenbot.cfg", text);
         var file = Open("brenbot.cfg");
 
