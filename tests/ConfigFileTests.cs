@@ -1,6 +1,5 @@
 using System.Text;
 using System.Xml;
-using BRenBotConfigManager;
 using Xunit;
 
 namespace BRenBotConfigManager.Tests;

@@ -1,4 +1,3 @@
-using BRenBotConfigManager;
 using Xunit;
 
 namespace BRenBotConfigManager.Tests;
