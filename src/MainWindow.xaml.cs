@@ -147,18 +147,17 @@ public partial class MainWindow : Window
         // The index is read before removal so the neighbour takes its place. Removing the last of
         // three (index 2) selects the new last item, index 1.
         var index = ProfileBox.SelectedIndex;
+        // CanDiscard has already asked, so the selection changes below must not ask again, and
+        // LoadRoot is called directly.
+        suppressProfileSelection = true;
         Profiles.Remove(profile);
         profileStore.Save(Profiles);
         if (Profiles.Count > 0)
         {
             ProfileBox.SelectedIndex = Math.Min(index, Profiles.Count - 1);
         }
-        else
-        {
-            // With no profiles left no SelectionChanged fires, so LoadRoot is called directly to
-            // clear the view.
-            LoadRoot();
-        }
+        suppressProfileSelection = false;
+        LoadRoot();
     }
 
     private void Refresh_Click(object sender, RoutedEventArgs e)
@@ -238,10 +237,17 @@ public partial class MainWindow : Window
 
     private void FilesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // If the raw text cannot be applied, the switch is skipped and currentFile stays on the
+        // Reselecting the file already shown changes nothing.
+        if (FilesList.SelectedItem == currentFile)
+        {
+            return;
+        }
+
+        // If the raw text cannot be applied, the switch is skipped and the list goes back to the
         // file being edited.
         if (!CommitRaw())
         {
+            FilesList.SelectedItem = currentFile;
             return;
         }
 
@@ -312,10 +318,14 @@ public partial class MainWindow : Window
         }
 
         // Index 1 is the raw tab. Entering it reloads the text from the model, and leaving it
-        // applies the edits.
+        // applies the edits. When CommitRaw sends the user back because the text is invalid, the
+        // pending text is kept as typed.
         if (EditorTabs.SelectedIndex == 1)
         {
-            SetRaw(currentFile.RawText);
+            if (!rawPending)
+            {
+                SetRaw(currentFile.RawText);
+            }
         }
         else if (CommitRaw())
         {
@@ -383,7 +393,18 @@ public partial class MainWindow : Window
             return;
         }
 
-        currentFile.Load();
+        // A file deleted, locked or now unreadable is reported instead of ending the program.
+        try
+        {
+            currentFile.Load();
+        }
+        catch (Exception ex)
+        {
+            SetStatus("Reload failed: " + currentFile.Name, true);
+            MessageBox.Show(this, ex.Message, "Reload failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         RefreshSections();
         SetRaw(currentFile.RawText);
         SetStatus("Reloaded " + currentFile.Name);
