@@ -45,10 +45,11 @@ public sealed class ConfigFileModel : NotifyModel
 
     public void Load()
     {
-        var bytes = File.ReadAllBytes(Info.FullPath); loadedHash = SHA256.HashData(bytes);
+        var bytes = File.ReadAllBytes(Info.FullPath);
         // Decoding skips the BOM bytes, so rawText never starts with a BOM character. RenderBytes
-        // adds the BOM back on save.
-        encoding = DetectEncoding(bytes, out var offset, out hasBom); rawText = encoding.GetString(bytes, offset, bytes.Length - offset); ParseRaw(rawText);
+        // adds the BOM back on save. The hash is taken only once parsing succeeds, so a file that
+        // fails to reload still counts as changed on disk.
+        encoding = DetectEncoding(bytes, out var offset, out hasBom); rawText = encoding.GetString(bytes, offset, bytes.Length - offset); ParseRaw(rawText); loadedHash = SHA256.HashData(bytes);
         IsDirty = false; NotifyState();
     }
     /// <summary>

@@ -191,6 +191,14 @@ public sealed class ConfigFileTests : IDisposable
         Assert.Equal("Bot", file.Sections[0].Rows[0].Value);
         Assert.Equal("Nick = Bot\n", file.RawText);
         Assert.False(file.IsDirty);
+
+        // A reload that fails on XML broken on disk still leaves that file refused on save.
+        var path = Write("plugins/seen.xml", PluginXml);
+        var plugin = Open(Path.Combine("plugins", "seen.xml"));
+        File.WriteAllText(path, "<plugin>");
+        Assert.ThrowsAny<XmlException>(plugin.Load);
+        Assert.Throws<IOException>(() => service.Save(plugin, root, "stamp"));
+        Assert.Equal("<plugin>", File.ReadAllText(path));
     }
 
     [Theory]
