@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Win32;
 
 namespace BRenBotConfigManager;
 
@@ -463,7 +462,7 @@ public partial class MainWindow : Window
         }
 
         UpdateDirty();
-        ((CollectionView)FilesList.Items).Refresh();
+        FilesList.Items.Refresh();
         // The raw editor is refreshed to match the saved model text.
         SetRaw(currentFile?.RawText ?? string.Empty);
         if (problems.Count == 0)
