@@ -98,8 +98,7 @@ public sealed class ConfigFileModel : NotifyModel
         if (Info.Format == ConfigFormat.Xml)
         {
             // PreserveWhitespace lets Render reproduce the original layout with DisableFormatting.
-            var document = XDocument.Parse(text, LoadOptions.PreserveWhitespace | LoadOptions.SetLineInfo);
-            xml = document; lines = [];
+            xml = XDocument.Parse(text, LoadOptions.PreserveWhitespace | LoadOptions.SetLineInfo); lines = [];
         }
         else if (Info.Format == ConfigFormat.KeyValue) { lines = SplitLines(text); xml = null; }
         else { xml = null; lines = []; }
@@ -131,8 +130,8 @@ public sealed class ConfigFileModel : NotifyModel
         foreach (var line in lines)
         {
             var trimmed = line.Text.Trim();
-            var rawSection = SectionPattern.Match(line.Text);
-            if (rawSection.Success) { current = Get(rawSection.Groups["name"].Value, string.Empty); documentation = false; continue; }
+            var sectionMatch = SectionPattern.Match(line.Text);
+            if (sectionMatch.Success) { current = Get(sectionMatch.Groups["name"].Value, string.Empty); documentation = false; continue; }
             // A '#' followed by ten or more dashes opens a banner. The next '#' line becomes the
             // section title, so "#----------" then "# Server Options" starts "Server Options".
             if (Regex.IsMatch(trimmed, "^#-{10,}\\s*$")) { documentation = true; continue; }
@@ -145,7 +144,7 @@ public sealed class ConfigFileModel : NotifyModel
             }
             // A blank line ends banner mode without starting a section.
             if (trimmed.Length == 0) { documentation = false; continue; }
-            if (trimmed.Length > 0 && !trimmed.StartsWith('#') && !trimmed.StartsWith(';')) documentation = false;
+            if (!trimmed.StartsWith('#') && !trimmed.StartsWith(';')) documentation = false;
             var match = EntryPattern.Match(line.Text);
             if (!match.Success) continue;
             var key = match.Groups["key"].Value.Trim(); var value = match.Groups["value"].Value;
